@@ -82,13 +82,16 @@ namespace LLBT {
         }
 
         private void OnGUI() {
-            if (!enableLiveTweaking.Value || tweaks.Count == 0) return;
-
             var debugStyle = new GUIStyle {
                 fontStyle = FontStyle.Bold,
                 fontSize = 24,
                 normal = { textColor = Color.red }
             };
+            if (showVanillaWarning) {
+                GUI.Label(new Rect(20, 80, 600, 25), "Warning: not every player runs LLBTweaker, this lobby will play without tweaks.", debugStyle);
+            }
+            if (!enableLiveTweaking.Value || tweaks.Count == 0) return;
+
             // currentTweakIndex is kept in [0, Count-1] by the wrap-around in HandleLiveTweaking.
             var tweakInLoop = tweaks[currentTweakIndex];
             GUI.Label(new Rect(20, 20, 400, 25), "Current Tweak: " + tweakInLoop.Name, debugStyle);

@@ -184,6 +184,7 @@ namespace LLBT {
 
             // Any ack shows the host runs the mod.
             InVanillaLobby = false;
+            playerStatuses[peerNr] = true;
         }
 
         internal static void SendUnkownTweaksMessage(List<string> unknownTweaks) {

@@ -45,21 +45,25 @@ namespace LLBT.Tweaks {
         }
 
         /// <summary>
-        /// Nothing happens until an instance is set. Exceptions are swallowed, and IsEnabled is
-        /// never set here, so ShouldPatch stays true.
+        /// Nothing happens until an instance is set. Exceptions are swallowed.
         /// </summary>
         protected override void DoPatch() {
             if (!IsEnabled && instance != null) {
                 try {
                     TField newField = fieldRef(instance);
                     initialValue = newField;
-                    newField = newValue;
+                    fieldRef(instance) = newValue;
+                    IsEnabled = true;
                 }
                 catch (Exception) { }
             }
         }
 
         protected override void DoUnpatch() {
+            if (IsEnabled) {
+                fieldRef(instance) = initialValue;
+                IsEnabled = false;
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
@@ -41,6 +42,8 @@ namespace LLBT.Tweaks {
             if (!IsEnabled) {
                 Logger.LogDebug("Applying " + Name);
                 foreach (var patchClass in patchClasses) {
+                    // A patch class whose toggle is off stays unpatched.
+                    if (tweakConfigs.TryGetValue(new ConfigDefinition("PatchToggles." + ID, patchClass.Name), out var toggle) && !((ConfigEntry<bool>)toggle).Value) continue;
                     harmonyInstance.PatchAll(patchClass);
                 }
                 IsEnabled = true;
