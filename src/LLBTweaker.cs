@@ -112,13 +112,13 @@ namespace LLBT {
                 else tweaks[currentTweakIndex].Toggle();
             }
 
-            if (Input.GetKeyDown(cycleTweaksNextKey.Value)) {
+            if (Input.GetKeyDown(cycleTweaksPreviousKey.Value)) {
                 currentTweakIndex--;
                 if (currentTweakIndex < 0) {
                     currentTweakIndex = tweaks.Count - 1; // Cycle to the last tweak
                 }
             }
-            if (Input.GetKeyDown(cycleTweaksPreviousKey.Value)) {
+            if (Input.GetKeyDown(cycleTweaksNextKey.Value)) {
                 currentTweakIndex++;
                 if (currentTweakIndex >= tweaks.Count) {
                     currentTweakIndex = 0; // Cycle back to the first tweak

@@ -58,9 +58,9 @@ public class PluginTests {
         Start();
         Frames("Backslash");
         Assert.Equal(10, Gravity);
-        Assert.Contains("Current Tweak: speed", Frames("LeftBracket"));
-        Assert.Contains("Current Tweak: GravityPatch", Frames("RightBracket"));
-        Frames("LeftBracket", "Backslash");
+        Assert.Contains("Current Tweak: speed", Frames("RightBracket"));
+        Assert.Contains("Current Tweak: GravityPatch", Frames("LeftBracket"));
+        Frames("RightBracket", "Backslash");
         Assert.Equal(1, Speed);
         Frames("Backspace");
         Assert.Equal((20, 5), (Gravity, Speed));
