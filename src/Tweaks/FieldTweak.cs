@@ -50,8 +50,7 @@ namespace LLBT.Tweaks {
         protected override void DoPatch() {
             if (!IsEnabled && instance != null) {
                 try {
-                    TField newField = fieldRef(instance);
-                    initialValue = newField;
+                    initialValue = fieldRef(instance);
                     fieldRef(instance) = newValue;
                     IsEnabled = true;
                 }
