@@ -93,9 +93,9 @@ namespace LLBT {
             if (!enableLiveTweaking.Value || tweaks.Count == 0) return;
 
             // currentTweakIndex is kept in [0, Count-1] by the wrap-around in HandleLiveTweaking.
-            var tweakInLoop = tweaks[currentTweakIndex];
-            GUI.Label(new Rect(20, 20, 400, 25), "Current Tweak: " + tweakInLoop.Name, debugStyle);
-            GUI.Label(new Rect(20, 50, 200, 25), "Is Tweak Enabled: " + tweakInLoop.IsEnabled, debugStyle);
+            var currentTweak = tweaks[currentTweakIndex];
+            GUI.Label(new Rect(20, 20, 400, 25), "Current Tweak: " + currentTweak.Name, debugStyle);
+            GUI.Label(new Rect(20, 50, 200, 25), "Is Tweak Enabled: " + currentTweak.IsEnabled, debugStyle);
         }
 
         private void HandleLiveTweaking() {
